@@ -27,7 +27,12 @@ static class InstallFolder
 	public static InstallContext Context(string folder, string assembly)
 	{
 		var context = new InstallContext();
-		context.Parameters["assemblypath"] = Path.Combine(folder, assembly).Replace('/', '\\');
+		context.Parameters["assemblypath"] = WindowsPath(Path.Combine(folder, assembly));
 		return context;
+	}
+
+	public static string WindowsPath(string path)
+	{
+		return path.Replace('/', '\\');
 	}
 }
