@@ -1,7 +1,8 @@
 // Stand-in for InstallUtil / Windows Installer, which these machines lack: it does the host's part
 // and no more. It loads the assembly, creates each public [RunInstaller(true)] Installer, hands it
 // a context holding the /name=value arguments and assemblypath (with backslashes, as Windows gives
-// it), then calls Install and Commit (Rollback when Install throws), or Uninstall with /u.
+// it), then calls Install and Commit (Rollback when Install throws), or Uninstall with /u. It first
+// enables the Remote Registry stand-in (RemoteRegistry.cs).
 //
 //   mono InstallUtil.exe [/u] [/name=value ...] <assembly path>
 using System;
@@ -17,6 +18,7 @@ public static class InstallUtil
 	{
 		try
 		{
+			RemoteRegistry.Enable();
 			Run(args);
 			return 0;
 		}
