@@ -84,7 +84,7 @@ namespace ReportConfigurer
                 // named ONEPOINT_RDS is reached. Files earlier in the array are kept.
                 for (i = filesInfo.Length - 1; i >= 0; i--)
                 {
-                    if (filesInfo.GetValue(i).ToString().Equals((UtilityConstants.ONEPOINT_RDS + UtilityConstants.RDS_EXTENSION)))
+                    if (filesInfo[i].Name.Equals((UtilityConstants.ONEPOINT_RDS + UtilityConstants.RDS_EXTENSION)))
                     {
                         index = i;
                         break;
@@ -100,11 +100,11 @@ namespace ReportConfigurer
                 // matching the data-source file name set below.
                 for (i = (rptprojFilesInfo.Length - 1); i >= 0; i--)
                 {
-                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rptprojFilesInfo.GetValue(i).ToString()))), dbName);
+                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rptprojFilesInfo[i].Name))), dbName);
                 }
                 for (i = (rdlFilesInfo.Length - 1); i >= 0; i--)
                 {
-                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rdlFilesInfo.GetValue(i).ToString()))), dbName);
+                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rdlFilesInfo[i].Name))), dbName);
                 }
 
   
@@ -175,7 +175,6 @@ namespace ReportConfigurer
 		public void updateXML(string filename,string databasename)
 		{
 			StreamReader readFromStream=new StreamReader(filename);
-			StreamWriter writeFile1=File.CreateText("C:\\Write1.txt");
 			StringBuilder sb1 =null;	
 		
 			try
@@ -185,11 +184,9 @@ namespace ReportConfigurer
                 sb1 = new StringBuilder(strInput);
                 StringBuilder sb2 = sb1.Replace(UtilityConstants.ONEPOINT_RDS, databasename);
 
-                writeFile1.Write(sb2.ToString());
                 strInput=sb2.ToString();
 			
 				// The reader must release the file before a new StreamWriter opens the same path.
-				writeFile1.Close();
 				readFromStream.Close();
 
 				StreamWriter sw=new StreamWriter(filename);
