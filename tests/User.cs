@@ -6,13 +6,15 @@ using System.Windows.Forms;
 
 /// <summary>
 /// Plays the user at the screen, on a Windows Forms timer of the test's thread: answers each
-/// message box that opens and records its text, and takes the given steps, one a tick, on the
-/// open ServerDetails form.
+/// message box that opens and records its text, and takes the given steps, one at a time, on the
+/// open ServerDetails form. A step runs outside the timer's tick, so that the message boxes that it
+/// opens are answered; a step that throws is kept in Failure.
 /// </summary>
 sealed class User : IDisposable
 {
 	public readonly List<string> Messages = new List<string>();
 	public DialogResult Answer = DialogResult.OK;
+	public Exception Failure;
 	readonly Queue<Action<Form>> steps;
 	readonly Timer timer = new Timer();
 	bool busy;
@@ -40,8 +42,19 @@ sealed class User : IDisposable
 		if (busy || details == null || steps.Count == 0)
 			return;
 		busy = true;
-		steps.Dequeue()(details);
-		busy = false;
+		Action<Form> step = steps.Dequeue();
+		details.BeginInvoke((MethodInvoker)delegate
+		{
+			try
+			{
+				step(details);
+			}
+			catch (Exception failure)
+			{
+				Failure = failure;
+			}
+			busy = false;
+		});
 	}
 
 	public void Dispose()

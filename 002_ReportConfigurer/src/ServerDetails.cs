@@ -259,6 +259,9 @@ namespace ReportConfigurer
         /// </summary>
         private void wccmbInstances_SelectedIndexChanged(object sender, System.EventArgs e)
         {
+            // Clearing the choice (an edit of the server name) leaves nothing to take.
+            if (wccmbInstances.SelectedItem == null)
+                return;
             InstanceName = wccmbInstances.SelectedItem.ToString();
             this.wcbtnInstall.Enabled = true;
 
