@@ -29,7 +29,7 @@ public static class InstallUtil
 		}
 	}
 
-	public static void Run(string[] args)
+	static void Run(string[] args)
 	{
 		bool uninstall = false;
 		string assemblyPath = null;
