@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using ReportConfigurer;
 using Xunit;
 
@@ -23,9 +26,10 @@ public class ConnectionTests
 	}
 
 	[Fact]
-	public void RunSQLScriptShowsTheOutputOfAFailedRunOnly()
+	public void RunSQLScriptShowsTheOutputOfAFailedRunOnlyAndOutlastsAFullPipe()
 	{
-		string location = InstallFolder.WindowsPath(InstallFolder.Create());
+		string folder = InstallFolder.Create();
+		string location = InstallFolder.WindowsPath(folder);
 		using (var user = new User())
 		{
 			var configure = new ConfigureReports();
@@ -35,5 +39,10 @@ public class ConnectionTests
 			configure.runSQLScript("Missing", "localhost", location);
 			Assert.Contains("Cannot open database \"Missing\"", user.Messages.Single());
 		}
+
+		// isql.exe writes more for this script than a pipe holds.
+		File.WriteAllText(Path.Combine(folder, "Scripts", "AlertTuningReports.sql"), string.Concat(Enumerable.Repeat("PRINT 'x'\n", 20000)));
+		var run = Task.Run(() => new ConfigureReports().runSQLScript("OnePoint", "localhost", location));
+		Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
 	}
 }

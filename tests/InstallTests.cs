@@ -76,9 +76,12 @@ public class InstallTests
 	}
 
 	[Fact]
-	public void TheFormRejectsBadDetailsAndCancelEndsTheInstallOnlyWhenConfirmed()
+	public void TheFormRejectsBadDetailsAndAClosedFormOrConfirmedCancelEndsTheInstall()
 	{
 		string folder = InstallFolder.Create();
+		// First the window is closed as its title bar does, with nothing entered.
+		using (new User(form => form.Close()))
+			Assert.Equal("Cancelling the installation of Alert Tuning Reports.", Assert.Throws<InstallException>(() => Installer(folder).Install(new Hashtable())).Message);
 		User user = null;
 		bool resetByEdit = false;
 		user = new User(

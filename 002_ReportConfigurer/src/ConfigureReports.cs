@@ -43,8 +43,8 @@ namespace ReportConfigurer
 
                 //To display the window to get MOM database details.
                 Application.Run(new ServerDetails());
-                // flag is 0 when the dialog ended through Cancel or after a failed connection
-                // check. Throwing here lands in the catch below, which reports a cancellation.
+                // flag is 0 unless the dialog ended through a successful connection check.
+                // Throwing here lands in the catch below, which reports a cancellation.
                 if (ServerDetails.flag == 0)
                 {
                     throw new InstallException();
@@ -195,6 +195,7 @@ namespace ReportConfigurer
 			}
 			catch(Exception ex)
 			{
+                readFromStream.Close();
                 // Any failure becomes a bare InstallException, which Install's catch turns into
                 // its own message.
                 throw new InstallException();
@@ -228,15 +229,16 @@ namespace ReportConfigurer
 				externalProcess=new System.Diagnostics.Process();
 				externalProcess.StartInfo=psi;
                 externalProcess.Start();
+                // Both pipes are read while the script runs: a full pipe would stop isql.exe, and
+                // WaitForExit with it.
+                System.Threading.Tasks.Task<string> output = externalProcess.StandardOutput.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> error = externalProcess.StandardError.ReadToEndAsync();
                 externalProcess.WaitForExit();
 				// A nonzero exit code only displays the script's output and errors. Nothing is
 				// thrown, so installation goes on.
 				if(externalProcess.ExitCode != 0)
 				{
-                    StreamReader outputStreamReader = externalProcess.StandardOutput;
-                    StreamReader errorStreamReader = externalProcess.StandardError;
-
-                    string errorMessage = outputStreamReader.ReadToEnd() + "\n\n" + errorStreamReader.ReadToEnd();
+                    string errorMessage = output.Result + "\n\n" + error.Result;
                     MessageDisplayer messageDisplayer = new MessageDisplayer();
                     messageDisplayer.SetExceptionMessage(errorMessage);
 				}

@@ -38,8 +38,8 @@ namespace ReportConfigurer
         #region Private variables
         private System.ComponentModel.Container components = null;
         /// <summary>
-        /// Starts at 1. It is set to 0 by a confirmed Cancel or a failed connection check, and
-        /// Install treats 0 as a cancellation.
+        /// Each new form sets it to 0, and only a successful connection check sets it to 1, so
+        /// Install treats a form closed any other way (Cancel, the title bar) as a cancellation.
         /// </summary>
         public static int flag = 1;
         #endregion
@@ -48,6 +48,7 @@ namespace ReportConfigurer
         public ServerDetails()
         {
             InitializeComponent();
+            flag = 0;
         }
         #endregion
 
@@ -318,8 +319,8 @@ namespace ReportConfigurer
                     {
                         try
                         {
-                            RegistryKey regKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, wctxtServerName.Text.Trim());
-                            regKey = regKey.OpenSubKey(@"Software\Microsoft\Microsoft SQL Server", true);
+                            RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, wctxtServerName.Text.Trim());
+                            RegistryKey regKey = remoteKey.OpenSubKey(@"Software\Microsoft\Microsoft SQL Server", true);
                             regKey.GetValue("InstalledInstances");
                             // InstalledInstances is a multi-string value, read here as a string
                             // array.
@@ -340,7 +341,7 @@ namespace ReportConfigurer
                             foreach (string item in instances)
                                 wccmbInstances.Items.Add(item);
                             regKey.Close();
-
+                            remoteKey.Close();
 
                         }
                         catch (Exception ex)
@@ -360,8 +361,8 @@ namespace ReportConfigurer
                     {
                         this.wctxtServerName.ReadOnly = true;
                         this.wctxtDBName.ReadOnly = true;
+                        wccmbInstances.Enabled = true;
                     }
-                    wccmbInstances.Enabled = true;
                 }
                 else if (!wcchkSelectInstance.Checked)
                 {

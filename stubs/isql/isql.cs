@@ -1,8 +1,8 @@
 // Stand-in for isql.exe, which these machines lack, found on PATH by the installer. It takes the
 // arguments that the installer passes (-E -S server -d database -i script), logs in as isql -E
-// does (integrated security, through SqlClient) and reads the script file. It runs no SQL, since
-// there is no SQL engine here. It exits 0 when both succeed; otherwise it prints the error and
-// exits 1.
+// does (integrated security, through SqlClient) and reads the script file, printing isql's numbered
+// prompt for each line ("1> 2> "). It runs no SQL, since there is no SQL engine here. It exits 0
+// when both succeed; otherwise it prints the error and exits 1.
 using System;
 using System.Data.SqlClient;
 using System.IO;
@@ -27,7 +27,9 @@ public static class Isql
 		{
 			using (var connection = new SqlConnection(connectionString.ConnectionString))
 				connection.Open();
-			File.ReadAllText(script);
+			string[] lines = File.ReadAllLines(script);
+			for (int line = 1; line <= lines.Length; line++)
+				Console.Write(line + "> ");
 			return 0;
 		}
 		catch (Exception e)
