@@ -2,18 +2,14 @@ using System;
 using System.IO;
 using System.Collections;
 using System.ComponentModel;
-using System.Security;
 using System.Configuration.Install;
-using System.Security.Cryptography;
-using System.Resources;
-using System.Runtime.Serialization.Formatters.Binary;
 
 using Utilities;
 
 namespace Uninstaller
 {
 	/// <summary>
-	/// This class cleans up left over files on the mashine
+	/// This class cleans up left over files on the machine
 	/// </summary>
 	[RunInstaller(true)]
 	public class UninstallReports : System.Configuration.Install.Installer
@@ -30,7 +26,7 @@ namespace Uninstaller
 		{			
 				 
 			IEnumerator ie = Context.Parameters.GetEnumerator();
-			string fileDirectory = string.Empty; 
+			string assemblyLocation = string.Empty; 
 			try
 			{
 				while(ie.MoveNext())
@@ -38,30 +34,28 @@ namespace Uninstaller
 					DictionaryEntry de = (DictionaryEntry)ie.Current;
 					// If several keys match, the last one read wins.
 					if(de.Key.ToString() == UtilityConstants.ASSEMBLYPATH)
-					fileDirectory=de.Value.ToString();
+					assemblyLocation=de.Value.ToString();
 				}
 				
 				// If the parameter is missing or the path has no backslash, index drops below zero
 				// and the indexing throws, which the catch absorbs.
-				int index = fileDirectory.Length-1;
+				int index = assemblyLocation.Length-1;
 				//Remove the .exe from the directory path
-				while(fileDirectory[index]!='\\')
+				while(assemblyLocation[index]!='\\')
 				{
 				index--;
 				}
 				// The trailing backslash is excluded, so ONEPOINT_PATH must begin with a
 				// separator.
-				string filefilename = fileDirectory.Substring(0,index);
+				string locationOfInstallation = assemblyLocation.Substring(0,index);
 
-				if(Directory.Exists(filefilename+UtilityConstants.ONEPOINT_PATH))
-				Directory.Delete(filefilename+UtilityConstants.ONEPOINT_PATH, true);	
+				if(Directory.Exists(locationOfInstallation+UtilityConstants.ONEPOINT_PATH))
+				Directory.Delete(locationOfInstallation+UtilityConstants.ONEPOINT_PATH, true);	
 
 			}
 			catch(Exception e)
 			{
 				// Errors are swallowed so a failed cleanup never aborts the uninstall.
-				string p = e.ToString();   
-
 			}
 
 		}

@@ -32,11 +32,8 @@ namespace ReportConfigurer
                 string dbName = string.Empty;
                 string locationOfInstallation = string.Empty;
                 string assemblyLocation = string.Empty;
-                string pushScreenServerName = string.Empty;
-                string originalName = string.Empty;
-                string reportServerName = string.Empty;
+                string connectionString = string.Empty;
                 int i;
-                int index = 0;
 
                 FileInfo rdsTemplate = null;
                 DirectoryInfo d = null;
@@ -54,11 +51,11 @@ namespace ReportConfigurer
 
 
                 //Get the installation location from installation parameters.
-                foreach (DictionaryEntry deleteLocation in Context.Parameters)
+                foreach (DictionaryEntry parameter in Context.Parameters)
                 {
-                    if (deleteLocation.Key.ToString() == UtilityConstants.ASSEMBLYPATH)
+                    if (parameter.Key.ToString() == UtilityConstants.ASSEMBLYPATH)
                     {
-                        assemblyLocation = deleteLocation.Value.ToString();
+                        assemblyLocation = parameter.Value.ToString();
                     }
                 }
                 //To calculate and determine the installation location
@@ -79,14 +76,12 @@ namespace ReportConfigurer
                 filesInfo = d.GetFiles("*" + UtilityConstants.RDS_EXTENSION);
 
                 rdlFilesInfo = d.GetFiles(UtilityConstants.RDL_EXTENSION);
-                string rdsFileOutput = Convert.ToString(dbName + UtilityConstants.RDS_EXTENSION);
                 // Walk the .rds files from the last one down, deleting each one until the template
                 // named ONEPOINT_RDS is reached. Files earlier in the array are kept.
                 for (i = filesInfo.Length - 1; i >= 0; i--)
                 {
-                    if (filesInfo[i].Name.Equals((UtilityConstants.ONEPOINT_RDS + UtilityConstants.RDS_EXTENSION)))
+                    if (filesInfo[i].Name.Equals(UtilityConstants.ONEPOINT_RDS + UtilityConstants.RDS_EXTENSION))
                     {
-                        index = i;
                         break;
                     }
                     else
@@ -98,13 +93,13 @@ namespace ReportConfigurer
 
                 // Every occurrence of ONEPOINT_RDS in each project and report file becomes dbName,
                 // matching the data-source file name set below.
-                for (i = (rptprojFilesInfo.Length - 1); i >= 0; i--)
+                for (i = rptprojFilesInfo.Length - 1; i >= 0; i--)
                 {
-                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rptprojFilesInfo[i].Name))), dbName);
+                    updateXML(locationOfInstallation + UtilityConstants.ONEPOINT_PATH + rptprojFilesInfo[i].Name, dbName);
                 }
-                for (i = (rdlFilesInfo.Length - 1); i >= 0; i--)
+                for (i = rdlFilesInfo.Length - 1; i >= 0; i--)
                 {
-                    updateXML(((locationOfInstallation) + (UtilityConstants.ONEPOINT_PATH + (rdlFilesInfo[i].Name))), dbName);
+                    updateXML(locationOfInstallation + UtilityConstants.ONEPOINT_PATH + rdlFilesInfo[i].Name, dbName);
                 }
 
   
@@ -123,10 +118,10 @@ namespace ReportConfigurer
                 XmlTextReader tReader = new XmlTextReader(locationOfInstallation + UtilityConstants.ONEPOINT_PATH + dbName + UtilityConstants.RDS_EXTENSION);
                 // No external resources are fetched while the data-source file is loaded.
                 tReader.XmlResolver = null;
-                XmlDocument dElement = new XmlDocument();
+                XmlDocument rdsDocument = new XmlDocument();
                 //Load the xml file into XmlDocument object
-                dElement.Load(tReader);
-                XmlElement root = dElement.DocumentElement;
+                rdsDocument.Load(tReader);
+                XmlElement root = rdsDocument.DocumentElement;
                 // These paths start at the document root, so they match only a RptDataSource root.
                 // An empty list leaves that value unchanged.
                 XmlNodeList rdsName = root.SelectNodes("/RptDataSource/Name");
@@ -134,7 +129,7 @@ namespace ReportConfigurer
 
                 // For example, server "SRV\INST" and database "OnePoint" give "data
                 // source=SRV\INST;initial catalog=OnePoint".
-                reportServerName = "data source=" + serverName + ";initial catalog=" + dbName;
+                connectionString = "data source=" + serverName + ";initial catalog=" + dbName;
 
                 foreach (XmlNode node in rdsName)
                 {
@@ -145,13 +140,13 @@ namespace ReportConfigurer
                 foreach (XmlNode node in rdsConnectionStr)
                 {
                     //Set the value of ConnectString tag
-                    node.InnerText = reportServerName;
+                    node.InnerText = connectionString;
                 }
    
                 // The reader still holds the file open, so it must be closed before Save writes to
                 // the same path.
                 tReader.Close();
-                dElement.Save(locationOfInstallation + UtilityConstants.ONEPOINT_PATH + dbName + UtilityConstants.RDS_EXTENSION);
+                rdsDocument.Save(locationOfInstallation + UtilityConstants.ONEPOINT_PATH + dbName + UtilityConstants.RDS_EXTENSION);
 
                 // The script runs last, after all report files point at the chosen database.
                 runSQLScript(dbName, serverName, locationOfInstallation);
@@ -182,9 +177,9 @@ namespace ReportConfigurer
 				string strInput=readFromStream.ReadToEnd();
 
                 sb1 = new StringBuilder(strInput);
-                StringBuilder sb2 = sb1.Replace(UtilityConstants.ONEPOINT_RDS, databasename);
+                sb1.Replace(UtilityConstants.ONEPOINT_RDS, databasename);
 
-                strInput=sb2.ToString();
+                strInput=sb1.ToString();
 			
 				// The reader must release the file before a new StreamWriter opens the same path.
 				readFromStream.Close();
@@ -212,8 +207,7 @@ namespace ReportConfigurer
 		public void runSQLScript(string dbName, string serverName, string Location)
 		{
             Process externalProcess = null;
-            ProcessStartInfo psi = default(ProcessStartInfo);
-			psi=new System.Diagnostics.ProcessStartInfo("isql.exe");
+            ProcessStartInfo psi = new ProcessStartInfo("isql.exe");
 			try
 			{
  
@@ -226,7 +220,7 @@ namespace ReportConfigurer
 				psi.RedirectStandardOutput=true;
 				psi.RedirectStandardError=true;
 				psi.CreateNoWindow=true;
-				externalProcess=new System.Diagnostics.Process();
+				externalProcess=new Process();
 				externalProcess.StartInfo=psi;
                 externalProcess.Start();
                 // Both pipes are read while the script runs: a full pipe would stop isql.exe, and
@@ -284,11 +278,8 @@ namespace ReportConfigurer
             {
 
                 MessageDisplayer dbDisplayError = new MessageDisplayer(location);
-                dbDisplayError.SetExceptionMessage(ex.Message.ToString());
+                dbDisplayError.SetExceptionMessage(ex.Message);
                 return false;
-            }
-            finally
-            {                
             }
         }
 

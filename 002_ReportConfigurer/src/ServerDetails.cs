@@ -174,7 +174,7 @@ namespace ReportConfigurer
         }
         #endregion
 
-        #region Next button
+        #region Install button
         /// <summary>
         /// Reachable only after an instance has been picked, since only that enables the button. On
         /// success it publishes the server and database names and closes the form, which ends
@@ -281,8 +281,7 @@ namespace ReportConfigurer
         private void wcchkSelectInstance_CheckedChanged(object sender, System.EventArgs e)
 		{
             bool Validationflag = true;
-            char[] characterSpecialCharacter;
-            string exceptionMessage = string.Empty;
+            char[] serverNameCharacters;
           
 			try
 			{
@@ -304,10 +303,10 @@ namespace ReportConfigurer
 
                     // A backslash is rejected because the instance is chosen from the list and
                     // appended later.
-                    characterSpecialCharacter = wctxtServerName.Text.ToCharArray();
-                    for (int i = 0; i < characterSpecialCharacter.Length; i++)
+                    serverNameCharacters = wctxtServerName.Text.ToCharArray();
+                    for (int i = 0; i < serverNameCharacters.Length; i++)
                     {
-                        if (characterSpecialCharacter[i].ToString().Equals("\\"))
+                        if (serverNameCharacters[i].ToString().Equals("\\"))
                         {
                             Validationflag = false;
                             MessageBox.Show("Please do not enter the named instance with the server name.");
@@ -321,7 +320,6 @@ namespace ReportConfigurer
                         {
                             RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, wctxtServerName.Text.Trim());
                             RegistryKey regKey = remoteKey.OpenSubKey(@"Software\Microsoft\Microsoft SQL Server", true);
-                            regKey.GetValue("InstalledInstances");
                             // InstalledInstances is a multi-string value, read here as a string
                             // array.
                             string[] instances = (string[])regKey.GetValue("InstalledInstances");
@@ -349,7 +347,6 @@ namespace ReportConfigurer
                             // Any failure to reach the server or read the key ends up here.
                             // Clearing the server name also fires TextChanged, which unchecks the
                             // box.
-                            exceptionMessage = ex.ToString();
                             Validationflag = false;
                             MessageBox.Show("Server not found.", "Message");
                             this.wctxtServerName .Text = string.Empty ;
@@ -378,7 +375,6 @@ namespace ReportConfigurer
 			}
 			catch(Exception ex)
 			{
-                string errorMessage = ex.ToString();
 				this.Close();
 			}
 			
@@ -401,8 +397,6 @@ namespace ReportConfigurer
 			}
 			catch(Exception ex)
 			{
-                string errorMessage = ex.ToString();
-				
 			}
 
 		}
